@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Alsaren.IUS.Common.Log;
+using Alsaren.vCloud.Protocol.Infrastructures;
+
+namespace Alsaren.vCloud.Common.Storage.Download
+{
+    /// <summary>
+    /// Sends a file token to the downloader registered for its storage type.
+    /// </summary>
+    public class DownloadHelper
+    {
+        #region Static Fields
+
+        private static Dictionary<StorageType,IDownloader> _storagers;
+
+        #endregion
+        /// <summary>
+        /// Only VCloud and Object types are registered; any other type makes the lookup throw
+        /// KeyNotFoundException.
+        /// </summary>
+        static DownloadHelper()
+        {
+            _storagers = new Dictionary<StorageType, IDownloader>();
+            _storagers.Add(StorageType.VCloud, new VCloudStorageDownloader());
+            _storagers.Add(StorageType.Object, new ObjectStorageDownloader());
+        }
+
+        #region Public Methods
+
+        public static void GetFile(string fileToken, string filePath, Action<double> progress = null, CancellationTokenSource cancelTokenSource = null)
+        {
+            Logger.WriteLineInfo("Get file done with file token:" + fileToken);
+            // The token is parsed once; its storage type picks the downloader.
+            var fieTokenInfo = new FileTokenInfo(fileToken);
+            _storagers[fieTokenInfo.StorageType].GetFile(fieTokenInfo, filePath, progress, cancelTokenSource);
+        }
+
+        #endregion
+    }
+}

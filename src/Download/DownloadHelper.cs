@@ -17,14 +17,14 @@ namespace Alsaren.vCloud.Common.Storage.Download
 
         #endregion
         /// <summary>
-        /// Only VCloud and Object types are registered; any other type makes the lookup throw
+        /// Only DefaultStorage and UCloudStorage are registered; any other type makes the lookup throw
         /// KeyNotFoundException.
         /// </summary>
         static DownloadHelper()
         {
             _storagers = new Dictionary<StorageType, IDownloader>();
-            _storagers.Add(StorageType.VCloud, new VCloudStorageDownloader());
-            _storagers.Add(StorageType.Object, new ObjectStorageDownloader());
+            _storagers.Add(StorageType.DefaultStorage, new VCloudStorageDownloader());
+            _storagers.Add(StorageType.UCloudStorage, new ObjectStorageDownloader());
         }
 
         #region Public Methods

@@ -853,9 +853,9 @@ namespace Alsaren.vCloud.Common.Storage
             };
 
             currentUploadFileInfo.FileSize = fileSize;
-            // The loop runs while more than one byte lies beyond the confirmed position. For an
-            // empty stream (0 > 1 is false), no request is sent and the token stays unset.
-            while (fileSize > currentUploadFileInfo.FilePosition + 1)
+            // The loop runs while any byte lies beyond the confirmed position. For an empty
+            // stream, no request is sent and the token stays unset.
+            while (fileSize > currentUploadFileInfo.FilePosition)
             {
                 if (cancelTokenSource is {IsCancellationRequested: true})
                 {
@@ -927,7 +927,7 @@ namespace Alsaren.vCloud.Common.Storage
             // A matched entry may come from an earlier call, so its size is refreshed to the
             // current stream.
             currentUploadFileInfo.FileSize = fileSize;
-            while (fileSize > currentUploadFileInfo.FilePosition + 1)
+            while (fileSize > currentUploadFileInfo.FilePosition)
             {
                 if (cancelTokenSource is {IsCancellationRequested: true})
                 {
@@ -1056,9 +1056,9 @@ namespace Alsaren.vCloud.Common.Storage
         {
             if (downloadFileResult != null)
             {
-                // The block is written at the stream's current position. The callers' files are
-                // newly created or freshly opened at position 0, so this relies on position and
-                // length moving together.
+                // The block is appended at the end of the stream, since a reopened cache file
+                // stands at position 0 while the download goes on from its length.
+                stream.Seek(0, SeekOrigin.End);
                 BufferSaver.Save(downloadFileResult.FileData, stream);
                 if (stream.Length >= downloadFileResult.FileSize)
                 {
@@ -1299,8 +1299,7 @@ namespace Alsaren.vCloud.Common.Storage
         }
 
         /// <summary>
-        /// Token download with the same first-block-in-memory and cache-file rules as GetFile. Here
-        /// the cache name is built from fileToken directly, not through TokenConvertHelper.
+        /// Token download with the same first-block-in-memory and cache-file rules as GetFile.
         /// </summary>
         public IBuffer GetFile(ITcpCreator creator, string fileToken, long @from, long to, Action<double> progress = null,
             CancellationTokenSource cancelTokenSource = null, int timeout = 0)
@@ -1357,7 +1356,8 @@ namespace Alsaren.vCloud.Common.Storage
                         Directory.CreateDirectory(_downloadFileCacheFolder);
                     }
 
-                    var cacheFilePath = Path.Combine(_downloadFileCacheFolder, fileToken + ".tmp");
+                    var cacheFilePath = Path.Combine(_downloadFileCacheFolder,
+                        TokenConvertHelper.GetFileTokenValue(fileToken) + ".tmp");
                     if (FileIsUsing(cacheFilePath))
                     {
                         var newFileName = IdHelper.Generate<string>();
@@ -1391,7 +1391,7 @@ namespace Alsaren.vCloud.Common.Storage
         }
 
         /// <summary>
-        /// Async form of the overload above, with the same cache naming from the raw fileToken.
+        /// Async form of the overload above, with the same cache naming.
         /// </summary>
         public async Task<IBuffer> GetFileAsync(ITcpCreator creator, string fileToken, long @from, long to,
             Action<double> progress = null, CancellationTokenSource cancelTokenSource = null, int timeout = 0)
@@ -1446,7 +1446,8 @@ namespace Alsaren.vCloud.Common.Storage
                         Directory.CreateDirectory(_downloadFileCacheFolder);
                     }
 
-                    var cacheFilePath = Path.Combine(_downloadFileCacheFolder, fileToken + ".tmp");
+                    var cacheFilePath = Path.Combine(_downloadFileCacheFolder,
+                        TokenConvertHelper.GetFileTokenValue(fileToken) + ".tmp");
                     if (FileIsUsing(cacheFilePath))
                     {
                         var newFileName = IdHelper.Generate<string>();

@@ -79,9 +79,8 @@ namespace Alsaren.vCloud.Common.Storage
             uploadInfo.FileSize = fileSize;
 
             // The server decides progress: the loop ends only when it returns a FileToken or the
-            // position passes fileSize - 1. An empty or one-byte file skips the loop and returns
-            // null.
-            while (fileSize > uploadInfo.FilePosition + 1)
+            // position reaches fileSize. An empty file skips the loop and returns null.
+            while (fileSize > uploadInfo.FilePosition)
             {
                 if(cancelTokenSource != null && cancelTokenSource.IsCancellationRequested)
                 {

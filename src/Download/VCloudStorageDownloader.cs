@@ -118,6 +118,8 @@ namespace Alsaren.vCloud.Common.Storage.Download
         {
             if (downloadFileResult != null)
             {
+                // A reopened cache file stands at position 0; the block belongs at its end.
+                stream.Seek(0, SeekOrigin.End);
                 BufferSaver.Save(downloadFileResult.FileData, stream);
                 if (stream.Length >= downloadFileResult.FileSize)
                 {

@@ -1216,6 +1216,16 @@ namespace Alsaren.vCloud.Common.Storage
         }
 
         /// <summary>
+        /// The bytes of buffer from @from up to, not including, to.
+        /// </summary>
+        private static IBuffer GetRange(IBuffer buffer, long @from, long to)
+        {
+            using var stream = new MemoryStream();
+            BufferSaver.Save(buffer, stream);
+            return new ByteBuffer(stream.ToArray()[(int) @from..(int) to]);
+        }
+
+        /// <summary>
         /// Fetches several files in one request with a 5000 timeout. The supplied
         /// dedicatedClientLeaf is closed in finally too, so it cannot be reused after this call.
         /// </summary>
@@ -1299,7 +1309,8 @@ namespace Alsaren.vCloud.Common.Storage
         }
 
         /// <summary>
-        /// Token download with the same first-block-in-memory and cache-file rules as GetFile.
+        /// Token download with the same first-block-in-memory and cache-file rules as GetFile,
+        /// returning only the bytes from @from up to, not including, to.
         /// </summary>
         public IBuffer GetFile(ITcpCreator creator, string fileToken, long @from, long to, Action<double> progress = null,
             CancellationTokenSource cancelTokenSource = null, int timeout = 0)
@@ -1346,7 +1357,7 @@ namespace Alsaren.vCloud.Common.Storage
                         progress(1);
                     }
 
-                    return new ByteBuffer(data);
+                    return GetRange(new ByteBuffer(data), @from, to);
                 }
 
                 if (!string.IsNullOrEmpty(_downloadFileCacheFolder))
@@ -1370,8 +1381,8 @@ namespace Alsaren.vCloud.Common.Storage
                         fileStream.Write(data, 0, data.Length);
                     }
 
-                    return DownloadFileToSaveTmpFile(fileToken, progress, cancelTokenSource, cacheFilePath,
-                        storageLeaf, timeout);
+                    return GetRange(DownloadFileToSaveTmpFile(fileToken, progress, cancelTokenSource,
+                        cacheFilePath, storageLeaf, timeout), @from, to);
                 }
                 else
                 {
@@ -1391,7 +1402,7 @@ namespace Alsaren.vCloud.Common.Storage
         }
 
         /// <summary>
-        /// Async form of the overload above, with the same cache naming.
+        /// Async form of the overload above, with the same cache naming, returning the same range.
         /// </summary>
         public async Task<IBuffer> GetFileAsync(ITcpCreator creator, string fileToken, long @from, long to,
             Action<double> progress = null, CancellationTokenSource cancelTokenSource = null, int timeout = 0)
@@ -1436,7 +1447,7 @@ namespace Alsaren.vCloud.Common.Storage
                 if (handleSuccess)
                 {
                     progress?.Invoke(1);
-                    return new ByteBuffer(data);
+                    return GetRange(new ByteBuffer(data), @from, to);
                 }
 
                 if (!string.IsNullOrEmpty(_downloadFileCacheFolder))
@@ -1460,8 +1471,8 @@ namespace Alsaren.vCloud.Common.Storage
                         fileStream.Write(data, 0, data.Length);
                     }
 
-                    return await DownloadFileToSaveTmpFileAsync(fileToken, progress, cancelTokenSource, cacheFilePath,
-                        storageLeaf, timeout);
+                    return GetRange(await DownloadFileToSaveTmpFileAsync(fileToken, progress, cancelTokenSource,
+                        cacheFilePath, storageLeaf, timeout), @from, to);
                 }
                 else
                 {

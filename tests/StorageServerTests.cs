@@ -131,21 +131,25 @@ namespace Alsaren.vCloud.Common.Storage.Tests
         public async Task GetFileIntoMemory_LargeFileComesFromCacheFolder_AndNeedsOne()
         {
             var data = Content(BlockSize * 2 + 5);
+            var small = Content(1000);
             var token = StorageHelper.UploadFile(_creator, data);
+            var smallToken = StorageHelper.UploadFile(_creator, small);
 
             var buffer = StorageHelper.GetFile(_creator, token);
             var bufferAsync = await StorageHelper.GetFileAsync(_creator, token);
-            var ranged = StorageHelper.GetFile(_creator, token, 0, data.Length);
-            var rangedAsync = await StorageHelper.GetFileAsync(_creator, token, 0, data.Length);
 
             Assert.IsType<FileBuffer>(buffer);
-            Assert.All(new[] {buffer, bufferAsync, ranged, rangedAsync}, b => Assert.Equal(data, Bytes(b)));
+            Assert.All(new[] {buffer, bufferAsync}, b => Assert.Equal(data, Bytes(b)));
             Assert.NotEmpty(Directory.GetFiles(_cacheFolder, "*.tmp"));
+            Assert.Equal(small[100..600], Bytes(StorageHelper.GetFile(_creator, smallToken, 100, 600)));
+            Assert.Equal(small[100..600], Bytes(await StorageHelper.GetFileAsync(_creator, smallToken, 100, 600)));
+            Assert.Equal(data[(BlockSize + 10)..(BlockSize + 1010)], Bytes(StorageHelper.GetFile(_creator, token, BlockSize + 10, BlockSize + 1010)));
+            Assert.Equal(data[(BlockSize + 10)..(BlockSize + 1010)], Bytes(await StorageHelper.GetFileAsync(_creator, token, BlockSize + 10, BlockSize + 1010)));
 
             StorageHelper.InitStorage(new DefaultStorageRealize(null, _fixture.Server.Address));
             var error = Assert.Throws<Exception>(() => StorageHelper.GetFile(_creator, token));
             Assert.Contains("cacheFolder is null", error.Message);
-            Assert.IsType<ByteBuffer>(StorageHelper.GetFile(_creator, StorageHelper.UploadFile(_creator, Content(10))));
+            Assert.IsType<ByteBuffer>(StorageHelper.GetFile(_creator, smallToken));
         }
 
         [Fact]

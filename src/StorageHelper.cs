@@ -115,22 +115,16 @@ namespace Alsaren.vCloud.Common.Storage
             return _storageRealize.GetFile(creator, CheckTokenValue(fileToken), from, to, progress, cancelTokenSource, timeout);
         }
 
-        /// <summary>
-        /// The timeout argument is not forwarded here; 0 is always passed.
-        /// </summary>
         public static async Task<IBuffer> GetFileAsync(ITcpCreator creator, string fileToken, long from, long to, Action<double> progress = null,
             CancellationTokenSource cancelTokenSource = null,int timeout=0)
         {
-            return await _storageRealize.GetFileAsync(creator, CheckTokenValue(fileToken), from, to, progress, cancelTokenSource,0);
+            return await _storageRealize.GetFileAsync(creator, CheckTokenValue(fileToken), from, to, progress, cancelTokenSource,timeout);
         }
 
-        /// <summary>
-        /// The timeout argument is not forwarded here; 0 is always passed.
-        /// </summary>
         public static async Task<IBuffer> GetFileAsync(ITcpCreator creator, string fileToken, Action<double> progress = null,
             CancellationTokenSource cancelTokenSource = null, int timeout = 0)
         {
-            return await _storageRealize.GetFileAsync(creator, CheckTokenValue(fileToken), progress, cancelTokenSource, 0);
+            return await _storageRealize.GetFileAsync(creator, CheckTokenValue(fileToken), progress, cancelTokenSource, timeout);
         }
 
         public static async Task<IBuffer> GetFileByExamDataIdAsync(ITcpCreator creator, string examDataId, Action<double> progress = null,

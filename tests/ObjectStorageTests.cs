@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -125,15 +127,17 @@ namespace Alsaren.vCloud.Common.Storage.Tests
         }
 
         [Fact]
-        public void DownloadHelper_ObjectToken_WritesTheObjectToPath()
+        public void DownloadHelper_ObjectToken_WritesTheObjectToPath_ProgressEndsAtOne()
         {
             var data = Content(3 * 1024 * 1024 + 17);
             var url = _nginx.Put("download.dat", data);
             var target = Path.Combine(_folder, "download.bin");
 
-            DownloadHelper.GetFile("1!U$" + url, target);
+            var progress = new List<double>();
+            DownloadHelper.GetFile("1!U$" + url, target, progress.Add);
 
             Assert.Equal(data, File.ReadAllBytes(target));
+            Assert.Equal(1, progress.Last());
         }
 
         [Fact]

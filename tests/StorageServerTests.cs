@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -237,7 +238,7 @@ namespace Alsaren.vCloud.Common.Storage.Tests
         }
 
         [Fact]
-        public void MissingServerAndUnknownToken_GiveTheLibrarysErrors()
+        public async Task MissingServerSilentServerAndUnknownToken_GiveTheLibrarysErrors()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -247,6 +248,15 @@ namespace Alsaren.vCloud.Common.Storage.Tests
             Assert.Equal("Store file failed.", Assert.Throws<InvalidOperationException>(() => StorageHelper.UploadFile(closed, Content(5))).Message);
             Assert.Contains("offline", Assert.Throws<Exception>(() => StorageHelper.GetFile(closed, "abc")).Message);
             Assert.Contains("Unknown file token", Assert.Throws<InvalidOperationException>(() => StorageHelper.GetFile(_creator, "abc")).Message);
+
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var silentCreator = new TcpCreator(silent.LocalEndpoint.ToString());
+            var watch = Stopwatch.StartNew();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => StorageHelper.GetFileAsync(silentCreator, "abc", null, null, 1000));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => StorageHelper.GetFileAsync(silentCreator, "abc", 0, 10, null, null, 1000));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), watch.Elapsed.ToString());
+            silent.Stop();
         }
     }
 }

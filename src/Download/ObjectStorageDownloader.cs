@@ -14,7 +14,8 @@ namespace Alsaren.vCloud.Common.Storage.Download
             var fileReadUrl = fileTokenInfo.Url;
 
             // The boolean result is discarded, so a failed download is not reported to the caller.
-            ObjectStorageSingle.Instance.DownloadFile(filePath, fileReadUrl, progress);
+            // The transfer reports percent 0–100, scaled to 0–1 to match the other downloader.
+            ObjectStorageSingle.Instance.DownloadFile(filePath, fileReadUrl, per => progress?.Invoke(per / 100));
         }
     }
 }

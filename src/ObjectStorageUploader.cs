@@ -28,7 +28,7 @@ namespace Alsaren.vCloud.Common.Storage
         public string UploadFile(StorageInfo storageInfo, string filePath, string accountId, Action<double> progress = null, CancellationTokenSource cancelTokenSource = null, bool isReturnCDNUrl=true, Func<string, string> GetAuthentication = null)
         {
             var root = storageInfo.Config;
-            using (var fleStream = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+            using (var fleStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 var data = new byte[fleStream.Length];
                 fleStream.Read(data, 0, data.Length);

@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Alsaren.IUS.Common.Utilities;
 using Alsaren.vCloud.Common.Storage.Download;
 using Alsaren.vCloud.Common.Storage.ObjectStorageInfo;
@@ -184,7 +185,7 @@ namespace Alsaren.vCloud.Common.Storage.Tests
         }
 
         [Fact]
-        public void UploadContent_TypeFromExtension_PutStoresTheFile()
+        public async Task UploadContent_TypeFromExtension_PutStoresTheFile_ClosesIt_SendsOver2GiB()
         {
             var data = Content(2 * 1024 * 1024 + 100);
             var path = Path.Combine(_folder, "scan.png");
@@ -196,6 +197,15 @@ namespace Alsaren.vCloud.Common.Storage.Tests
             Assert.Equal("image/png", content.Headers.ContentType.MediaType);
             Assert.True(HttpClientHelper.ExecuteRequest(request, HttpClientHelper.GetBooleanResult, false));
             Assert.Equal(data, _nginx.Stored("scan.png"));
+            request.Dispose();
+            File.Open(path, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
+
+            using var big = new UploadContent(StorageServerTests.SparseFile(Path.Combine(_folder, "big.bin")));
+            var progress = new List<int>();
+            big.ProgressChanged += (_, value) => progress.Add(value);
+            await Task.Run(() => big.CopyToAsync(Stream.Null)).WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.Equal(100, progress.Last());
+            Assert.All(progress, value => Assert.InRange(value, 0, 100));
         }
     }
 }

@@ -215,9 +215,8 @@ namespace Alsaren.vCloud.Common.Storage.ObjectStorageInfo
                             break;
                         }
 
-                        // fileIndex only drives progress. It starts at the resumed length and
-                        // grows by a full chunk each pass.
-                        fileIndex += chunkSize;
+                        // fileIndex only drives progress. It follows the length actually written.
+                        fileIndex = (int)fileStream.Length;
                     }
                 }
                 else

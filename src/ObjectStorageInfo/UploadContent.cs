@@ -38,7 +38,7 @@ namespace Alsaren.vCloud.Common.Storage.ObjectStorageInfo
             var fileName = Path.GetFileName(filePath);
             // The file stays open until Dispose; ReadWrite sharing lets other handles open it at
             // the same time.
-            _uploadStream = File.Open(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+            _uploadStream = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
             var dotIndex = fileName.LastIndexOf(".");
             // A name with no dot gives an empty extension passed to the MIME lookup.
@@ -70,7 +70,7 @@ namespace Alsaren.vCloud.Common.Storage.ObjectStorageInfo
 
         protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context)
         {
-            var offset = 0;
+            var offset = 0L;
             // offset counts whole chunks, so progress is reported before each chunk is added.
             // Example: 5 MB reports 0, 40 and 80, then 100.
             while (offset < _uploadStream.Length)
@@ -104,12 +104,12 @@ namespace Alsaren.vCloud.Common.Storage.ObjectStorageInfo
         }
 
         /// <summary>
-        /// This hides HttpContent.Dispose instead of overriding it, so it runs only when called
-        /// through an UploadContent reference.
+        /// Overrides HttpContent's dispose, so the file is closed however the content is disposed,
+        /// including by the request message that carries it.
         /// </summary>
-        public new void Dispose()
+        protected override void Dispose(bool disposing)
         {
-            base.Dispose();
+            base.Dispose(disposing);
             _uploadStream.Close();
             ProgressChanged = null;
         }

@@ -839,7 +839,8 @@ namespace Alsaren.vCloud.Common.Storage
             // A small non-zero value shows that work started before hashing and the first block.
             progress?.Invoke(0.01);
 
-            var fileSize = (int) stream.Length;
+            // Streams longer than int.MaxValue throw an OverflowException here.
+            var fileSize = checked((int) stream.Length);
             // The hash covers the whole stream. Its position afterwards does not matter, because
             // CreateUploadRequest seeks before every read.
             var md5 = MD5.GetHashString(stream);

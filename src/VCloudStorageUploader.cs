@@ -63,8 +63,8 @@ namespace Alsaren.vCloud.Common.Storage
                 progress(0.01);
             }
             
-            // Streams longer than int.MaxValue overflow this cast.
-            int fileSize = (int)stream.Length;
+            // Streams longer than int.MaxValue throw an OverflowException here.
+            int fileSize = checked((int)stream.Length);
             // The hash reads the stream to the end; CreateUploadRequest resets Position before
             // each read, so order here is harmless.
             var fileMd5 = MD5.GetHashString(stream);

@@ -74,6 +74,17 @@ namespace Alsaren.vCloud.Common.Storage.Tests
             return Path.Combine(_fixture.Folder, Guid.NewGuid().ToString("N"), name);
         }
 
+        /// <summary>
+        /// Makes path a file one byte longer than int.MaxValue that takes no room on disk.
+        /// </summary>
+        internal static string SparseFile(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using var stream = File.Create(path);
+            stream.SetLength(int.MaxValue + 1L);
+            return path;
+        }
+
         [Theory]
         [InlineData(1000)]
         [InlineData(2 * BlockSize)]
@@ -114,12 +125,13 @@ namespace Alsaren.vCloud.Common.Storage.Tests
 
             Assert.Equal(data, Bytes(StorageHelper.GetFile(_creator, token)));
             Assert.Equal(1, progress.Last());
+            Assert.Throws<OverflowException>(() => StorageHelper.UploadFile(_creator, SparseFile(NewPath("big.bin")), "account-1"));
         }
 
         [Fact]
         public async Task ResumableUploadAsync_SameBytesTwice_GivesSameToken()
         {
-            var data = Content(BlockSize + 3);
+            var data = Content(BlockSize + 1);
 
             var token = await StorageHelper.UploadFileAsync(_creator, data, "account-1");
             var again = await StorageHelper.UploadFileAsync(_creator, data, "account-1");
@@ -166,6 +178,8 @@ namespace Alsaren.vCloud.Common.Storage.Tests
             Assert.Equal(data, File.ReadAllBytes(path));
 
             var asyncPath = NewPath("async.bin");
+            Directory.CreateDirectory(Path.GetDirectoryName(asyncPath));
+            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(asyncPath), token.GetFileTokenValue() + ".tmp"), data.Take(1000).ToArray());
             await StorageHelper.GetFileAsync(_creator, token, asyncPath);
             Assert.Equal(data, File.ReadAllBytes(asyncPath));
 
@@ -235,6 +249,7 @@ namespace Alsaren.vCloud.Common.Storage.Tests
             DownloadHelper.GetFile(token, target);
 
             Assert.Equal(data, File.ReadAllBytes(target));
+            Assert.Throws<OverflowException>(() => UploadHelper.UploadFile(storageInfo, SparseFile(NewPath("big.bin")), "account-1"));
         }
 
         [Fact]

@@ -435,9 +435,9 @@ namespace Alsaren.vCloud.Common.Storage
 
                         var message = storageLeaf.Send(downloadFileRequest,timeout:timeout);
                         var downloadFileResult = DownloadStorageFileResult.Convert(message);
-                        // HanderDownloadFileResult throws on an error reply, so reaching the next
+                        // HandleDownloadFileResult throws on an error reply, so reaching the next
                         // lines means the block was appended to ms.
-                        handleSuccess = HanderDownloadFileResult(downloadFileResult, progress, ms, message);
+                        handleSuccess = HandleDownloadFileResult(downloadFileResult, progress, ms, message);
                     }
                     data = ms.ToArray();
                 }
@@ -542,7 +542,7 @@ namespace Alsaren.vCloud.Common.Storage
                         var token = storageLeaf.ApplyToken();
                         var replyMessage = await storageLeaf.SendAsync(token, downloadFileRequest, timeout);
                         var downloadFileResult = DownloadStorageFileResult.Convert(replyMessage);
-                        handleSuccess = HanderDownloadFileResult(downloadFileResult, progress, ms, replyMessage);
+                        handleSuccess = HandleDownloadFileResult(downloadFileResult, progress, ms, replyMessage);
                     }
 
                     data = ms.ToArray();
@@ -670,8 +670,8 @@ namespace Alsaren.vCloud.Common.Storage
                     cacheFilePath = GetCacheFilePath(newFileName, filePath);
                 }
 
-                var direction = Path.GetDirectoryName(cacheFilePath);
-                Directory.CreateDirectory(direction);
+                var directory = Path.GetDirectoryName(cacheFilePath);
+                Directory.CreateDirectory(directory);
                 // FileShare.ReadWrite on reopen lets other handles stay open on the partial file
                 // while it grows.
                 using var stream = !File.Exists(cacheFilePath)
@@ -700,7 +700,7 @@ namespace Alsaren.vCloud.Common.Storage
                     // Each block has a fixed 10000 timeout, independent of any caller value.
                     var replyMessage = storageLeaf.Send(token, downloadFileRequest, 10000);
                     var downloadFileResult = DownloadStorageFileResult.Convert(replyMessage);
-                    handleSuccess = HanderDownloadFileResult(downloadFileResult, progress, stream, replyMessage);
+                    handleSuccess = HandleDownloadFileResult(downloadFileResult, progress, stream, replyMessage);
                 }
 
                 // The handle must be released before File.Move, or the move would fail on the open
@@ -782,7 +782,7 @@ namespace Alsaren.vCloud.Common.Storage
                         var token = storageLeaf.ApplyToken();
                         var replyMessage = await storageLeaf.SendAsync(token, downloadFileRequest, 10000);
                         var downloadFileResult = DownloadStorageFileResult.Convert(replyMessage);
-                        handleSuccess = HanderDownloadFileResult(downloadFileResult, progress, stream, replyMessage);
+                        handleSuccess = HandleDownloadFileResult(downloadFileResult, progress, stream, replyMessage);
                     }
                 }
 
@@ -1051,7 +1051,7 @@ namespace Alsaren.vCloud.Common.Storage
         /// reported FileSize. A reply that is not a DownloadStorageFileResult always throws,
         /// carrying the server's error description when one can be read.
         /// </summary>
-        private bool HanderDownloadFileResult(
+        private bool HandleDownloadFileResult(
             DownloadStorageFileResult downloadFileResult, Action<double> progress,
             Stream stream, Message result)
         {
@@ -1126,7 +1126,7 @@ namespace Alsaren.vCloud.Common.Storage
                     var token = storageLeaf.ApplyToken();
                     var replyMessage = await storageLeaf.SendAsync(token, downloadFileRequest, timeout);
                     var downloadFileResult = DownloadStorageFileResult.Convert(replyMessage);
-                    handleSuccess = HanderDownloadFileResult(downloadFileResult, progress, stream, replyMessage);
+                    handleSuccess = HandleDownloadFileResult(downloadFileResult, progress, stream, replyMessage);
                 }
             }
 
@@ -1173,7 +1173,7 @@ namespace Alsaren.vCloud.Common.Storage
                     var token = storageLeaf.ApplyToken();
                     var replyMessage = storageLeaf.Send(token, downloadFileRequest, timeout);
                     var downloadFileResult = DownloadStorageFileResult.Convert(replyMessage);
-                    handleSuccess = HanderDownloadFileResult(downloadFileResult, progress, stream, replyMessage);
+                    handleSuccess = HandleDownloadFileResult(downloadFileResult, progress, stream, replyMessage);
                 }
             }
 
@@ -1345,7 +1345,7 @@ namespace Alsaren.vCloud.Common.Storage
 
                         var message = storageLeaf.Send(downloadFileRequest,timeout:timeout);
                         var downloadFileResult = DownloadStorageFileResult.Convert(message);
-                        handleSuccess = HanderDownloadFileResult(downloadFileResult, progress, ms, message);
+                        handleSuccess = HandleDownloadFileResult(downloadFileResult, progress, ms, message);
                     }
 
                     data = ms.ToArray();
@@ -1439,7 +1439,7 @@ namespace Alsaren.vCloud.Common.Storage
                         var replyMessage = await storageLeaf.SendAsync(token, downloadFileRequest, timeout);
                         var downloadFileResult = DownloadStorageFileResult.Convert(replyMessage);
                         handleSuccess =
-                            HanderDownloadFileResult(downloadFileResult, progress, memoryStream, replyMessage);
+                            HandleDownloadFileResult(downloadFileResult, progress, memoryStream, replyMessage);
                     }
 
                     data = memoryStream.ToArray();

@@ -28,10 +28,10 @@ namespace Alsaren.vCloud.Common.Storage
         public string UploadFile(StorageInfo storageInfo, string filePath, string accountId, Action<double> progress = null, CancellationTokenSource cancelTokenSource = null, bool isReturnCDNUrl=true, Func<string, string> GetAuthentication = null)
         {
             var root = storageInfo.Config;
-            using (var fleStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                var data = new byte[fleStream.Length];
-                fleStream.Read(data, 0, data.Length);
+                var data = new byte[fileStream.Length];
+                fileStream.Read(data, 0, data.Length);
                 var md5 = MD5.GetHashString(data);
                 var fileName = GetUFileStorageName(md5);
                 var cloudStorageConfig = this.GetCloudStorageRoot(storageInfo);

@@ -33,8 +33,8 @@ namespace Alsaren.vCloud.Common.Storage.Download
         {
             Logger.WriteLineInfo("Get file done with file token:" + fileToken);
             // The token is parsed once; its storage type picks the downloader.
-            var fieTokenInfo = new FileTokenInfo(fileToken);
-            _storagers[fieTokenInfo.StorageType].GetFile(fieTokenInfo, filePath, progress, cancelTokenSource);
+            var fileTokenInfo = new FileTokenInfo(fileToken);
+            _storagers[fileTokenInfo.StorageType].GetFile(fileTokenInfo, filePath, progress, cancelTokenSource);
         }
 
         #endregion

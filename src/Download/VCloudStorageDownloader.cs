@@ -67,7 +67,7 @@ namespace Alsaren.vCloud.Common.Storage.Download
                         // Each block request waits up to 10000 before giving up.
                         var result = storageLeaf.Send(token, request, 10000);
                         var downloadFileResult = DownloadStorageFileResult.Convert(result);
-                        isDownloaded = HanderDownloadFileResult(downloadFileResult, progress, stream, result);
+                        isDownloaded = HandleDownloadFileResult(downloadFileResult, progress, stream, result);
                     }
                 }
                 //if the file existed,delete it, cover it
@@ -114,7 +114,7 @@ namespace Alsaren.vCloud.Common.Storage.Download
         /// Appends the block and returns true once the file size is reached. A missing result
         /// throws with the server's error text, or a general message.
         /// </summary>
-        private bool HanderDownloadFileResult(DownloadStorageFileResult downloadFileResult, Action<double> progress, Stream stream, Message result)
+        private bool HandleDownloadFileResult(DownloadStorageFileResult downloadFileResult, Action<double> progress, Stream stream, Message result)
         {
             if (downloadFileResult != null)
             {

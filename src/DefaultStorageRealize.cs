@@ -41,7 +41,7 @@ namespace Alsaren.vCloud.Common.Storage
         /// confirmed. Entries are never removed in this class.
         /// </summary>
         private readonly List<IUploadStorageFileInfo> UploadStorageFileInfoList = new List<IUploadStorageFileInfo>();
-        public string StorageTypeName { get; } = "DefaultStorage";
+        public string StorageTypeName { get; } = StorageHelper.DefaultStorage;
 
         public DefaultStorageRealize(string downloadFileCacheFolder, string storageServiceUrl)
         {
@@ -824,8 +824,7 @@ namespace Alsaren.vCloud.Common.Storage
                 Directory.CreateDirectory(downloadDir);
             }
 
-            var cacheFilePath = Path.Combine(downloadDir, TokenConvertHelper.GetFileTokenValue(fileToken) + ".tmp");
-            return cacheFilePath;
+            return Path.Combine(downloadDir, TokenConvertHelper.GetFileTokenValue(fileToken) + ".tmp");
         }
 
         /// <summary>
@@ -853,7 +852,6 @@ namespace Alsaren.vCloud.Common.Storage
                 MD5 = md5,
             };
 
-            currentUploadFileInfo.FileSize = fileSize;
             // The loop runs while any byte lies beyond the confirmed position. For an empty
             // stream, no request is sent and the token stays unset.
             while (fileSize > currentUploadFileInfo.FilePosition)
@@ -887,7 +885,7 @@ namespace Alsaren.vCloud.Common.Storage
                     else
                     {
                         // For example, a position of 4194304 in a 10485760-byte file reports 0.4.
-                        progress?.Invoke((double) currentUploadFileInfo.FilePosition / (double) fileSize);
+                        progress?.Invoke((double) currentUploadFileInfo.FilePosition / fileSize);
                     }
                 }
                 else
@@ -958,7 +956,7 @@ namespace Alsaren.vCloud.Common.Storage
                     }
                     else
                     {
-                        progress?.Invoke((double) currentUploadFileInfo.FilePosition / (double) fileSize);
+                        progress?.Invoke((double) currentUploadFileInfo.FilePosition / fileSize);
                     }
                 }
                 else
@@ -981,7 +979,7 @@ namespace Alsaren.vCloud.Common.Storage
         private UploadStoreFileRequest CreateUploadRequest(Stream stream, string accountId,
             IUploadStorageFileInfo currentUploadFileInfo, int fileSize)
         {
-            Logger.WriteLineInfo($"UploadStoreFile CreateUploadRequest begin");
+            Logger.WriteLineInfo("UploadStoreFile CreateUploadRequest begin");
             var blockEndIndex = currentUploadFileInfo.FilePosition + BlockSize - 1;
             var lastIndex = fileSize - 1;
             // Example with 6291456 bytes at position 4194304: lastIndex - position is 2097151,
@@ -1020,12 +1018,10 @@ namespace Alsaren.vCloud.Common.Storage
                 FileToken = currentUploadFileInfo.FileToken,
                 CacheFileName = currentUploadFileInfo.CacheFileName,
             };
-            var uploadStoreFileRequest = new UploadStoreFileRequest()
+            return new UploadStoreFileRequest()
             {
                 ClientUploadStorageFileInfoMessage = uploadFileMessage
             };
-
-            return uploadStoreFileRequest;
         }
 
         /// <summary>
@@ -1069,7 +1065,7 @@ namespace Alsaren.vCloud.Common.Storage
                 else
                 {
                     // For example, 4194304 of 10485760 bytes reports 0.4.
-                    progress?.Invoke((double) stream.Length / (double) downloadFileResult.FileSize);
+                    progress?.Invoke((double) stream.Length / downloadFileResult.FileSize);
                 }
             }
             else

@@ -27,7 +27,6 @@ namespace Alsaren.vCloud.Common.Storage
         /// </summary>
         public string UploadFile(StorageInfo storageInfo, string filePath, string accountId, Action<double> progress = null, CancellationTokenSource cancelTokenSource = null, bool isReturnCDNUrl=true, Func<string, string> GetAuthentication = null)
         {
-            var root = storageInfo.Config;
             using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 var data = new byte[fileStream.Length];

@@ -20,7 +20,7 @@ namespace Alsaren.vCloud.Common.Storage
     public class VCloudStorageUploader : IUploader
     {
         /// <summary>
-        /// This list is never read by the code shown here.
+        /// This list is never read.
         /// </summary>
         readonly List<IUploadStorageFileInfo> UploadStorageFileInfoList = new List<IUploadStorageFileInfo>();
         /// <summary>
@@ -76,7 +76,6 @@ namespace Alsaren.vCloud.Common.Storage
                 Id = string.Empty,
                 MD5 = fileMd5
             };
-            uploadInfo.FileSize = fileSize;
 
             // The server decides progress: the loop ends only when it returns a FileToken or the
             // position reaches fileSize. An empty file skips the loop and returns null.
@@ -146,11 +145,6 @@ namespace Alsaren.vCloud.Common.Storage
                 {
                     end = lastIndex;
                 }
-            }
-
-            if (end == lastIndex)
-            {
-                end = lastIndex;
             }
 
             int blockSize = end - currentUploadFileInfo.FilePosition + 1;

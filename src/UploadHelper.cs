@@ -12,14 +12,14 @@ namespace Alsaren.vCloud.Common.Storage
     /// </summary>
     public class UploadHelper
     {
-        private static Dictionary<StorageType, IUploader> _storagers;
+        private static Dictionary<StorageType, IUploader> _uploaders;
         private static Func<string, string> _getAuthorization;
 
         static UploadHelper()
         {
-            _storagers = new Dictionary<StorageType, IUploader>();
-            _storagers.Add(StorageType.DefaultStorage, new VCloudStorageUploader());
-            _storagers.Add(StorageType.UCloudStorage, new ObjectStorageUploader());
+            _uploaders = new Dictionary<StorageType, IUploader>();
+            _uploaders.Add(StorageType.DefaultStorage, new VCloudStorageUploader());
+            _uploaders.Add(StorageType.UCloudStorage, new ObjectStorageUploader());
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace Alsaren.vCloud.Common.Storage
         {
             var type = storageInfo.StorageType;
             // An unmapped StorageType throws KeyNotFoundException.
-            var fileToken = _storagers[type].UploadFile(storageInfo, filePath, accountId, progress, cancelTokenSource, isReturnCDNUrl, GetAuthorization);
+            var fileToken = _uploaders[type].UploadFile(storageInfo, filePath, accountId, progress, cancelTokenSource, isReturnCDNUrl, GetAuthorization);
             // Only object-storage results get the "<type>!U$" prefix that FileTokenInfo uses to
             // tell the two formats apart; default-storage tokens are returned as the server sent
             // them.

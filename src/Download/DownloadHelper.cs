@@ -13,7 +13,7 @@ namespace Alsaren.vCloud.Common.Storage.Download
     {
         #region Static Fields
 
-        private static Dictionary<StorageType,IDownloader> _storagers;
+        private static Dictionary<StorageType,IDownloader> _downloaders;
 
         #endregion
         /// <summary>
@@ -22,9 +22,9 @@ namespace Alsaren.vCloud.Common.Storage.Download
         /// </summary>
         static DownloadHelper()
         {
-            _storagers = new Dictionary<StorageType, IDownloader>();
-            _storagers.Add(StorageType.DefaultStorage, new VCloudStorageDownloader());
-            _storagers.Add(StorageType.UCloudStorage, new ObjectStorageDownloader());
+            _downloaders = new Dictionary<StorageType, IDownloader>();
+            _downloaders.Add(StorageType.DefaultStorage, new VCloudStorageDownloader());
+            _downloaders.Add(StorageType.UCloudStorage, new ObjectStorageDownloader());
         }
 
         #region Public Methods
@@ -34,7 +34,7 @@ namespace Alsaren.vCloud.Common.Storage.Download
             Logger.WriteLineInfo("Get file done with file token:" + fileToken);
             // The token is parsed once; its storage type picks the downloader.
             var fileTokenInfo = new FileTokenInfo(fileToken);
-            _storagers[fileTokenInfo.StorageType].GetFile(fileTokenInfo, filePath, progress, cancelTokenSource);
+            _downloaders[fileTokenInfo.StorageType].GetFile(fileTokenInfo, filePath, progress, cancelTokenSource);
         }
 
         #endregion
